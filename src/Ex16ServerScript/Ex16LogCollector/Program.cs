@@ -289,20 +289,18 @@ namespace Exchange2016
                             "}";
 
                 string windir = Environment.GetEnvironmentVariable("windir");
-                string credpath= windir;
-                windir = windir + @"\LA_Exch_NON_OWN_AG\NonownerLogs";
-                credpath = credpath + @"\LP_LA\Crd.dat";
+                string logFolder = windir + @"\LA_Exch_NON_OWN_AG\NonownerLogs";
+                string credpath = windir + @"\LP_LA\Crd.dat";
 
 
-                string LogPathName = windir;
-                LogPathName = LogPathName + @"\Col.dat";
+                string doneMarkerPath = logFolder + @"\Col.dat";
                 string UserName ="";
                 string Password = "";
                 try
                 {
-                    if(System.IO.File.Exists(windir+@"\Error.txt"))
+                    if(System.IO.File.Exists(logFolder+@"\Error.txt"))
                     {
-                        System.IO.File.Delete(windir+@"\Error.txt");
+                        System.IO.File.Delete(logFolder+@"\Error.txt");
                     }
                     if (System.IO.File.Exists(credpath))
                     {
@@ -312,13 +310,11 @@ namespace Exchange2016
                         {
                             if (UserName == "")
                             {
-                                UserName = newLine;
-                                UserName = UserName.TrimEnd(new char[] { '\r', '\n' });
+                                UserName = newLine.TrimEnd(new char[] { '\r', '\n' });
                             }
                             else if (Password == "")
                             {
-                                Password = newLine;
-                                Password = Password.TrimEnd(new char[] { '\r', '\n' });
+                                Password = newLine.TrimEnd(new char[] { '\r', '\n' });
                             }
 
                         }
@@ -335,10 +331,9 @@ namespace Exchange2016
                 catch (Exception e)
                 {
 
-                    string er=e.ToString();
                     using (System.IO.StreamWriter writer = new System.IO.StreamWriter(@"FileError.txt"))
                     {
-                        writer.Write(er);
+                        writer.Write(e.ToString());
                         writer.Close();
                     }
                     
@@ -346,7 +341,7 @@ namespace Exchange2016
                 try
                 {
                     PowerShellInst.AddScript(scripttext);
-                    PowerShellInst.AddParameter("LogPathName", windir);
+                    PowerShellInst.AddParameter("LogPathName", logFolder);
                     PowerShellInst.AddParameter("ColType", "a");
                     PowerShellInst.AddParameter("UserName", UserName);
                     PowerShellInst.AddParameter("Password", Password);
@@ -354,16 +349,15 @@ namespace Exchange2016
                 }
                 catch (Exception e)
                 {
-                    string er = e.ToString();
                     using (System.IO.StreamWriter writer = new System.IO.StreamWriter(@"Error.txt"))
                     {
-                        writer.Write(er);
+                        writer.Write(e.ToString());
                         writer.Close();
                     }
                 }
 
 
-                System.IO.File.Create(LogPathName);
+                System.IO.File.Create(doneMarkerPath);
 
             }
             
