@@ -24,12 +24,11 @@ namespace Exchange2016
                         "PROCESS\r\n"+
                         "{\r\n"+
                             "Add-PSSnapin Microsoft.Exchange.Management.PowerShell.SnapIn;\r\n"+
-                            "$UserDomain = $UserName;\r\n"+
                             "$secure_string_pwd = convertto-securestring $Password -asplaintext -force;\r\n"+
                             "$name = [System.Net.Dns]::GetHostByName(($env:computerName));\r\n"+
                             "$FQDN = $name.HostName;\r\n"+
                             "$URL = 'http://' + $FQDN + '/Powershell';\r\n"+
-                            "$cred = new-object management.automation.pscredential $UserDomain,$secure_string_pwd;\r\n"+
+                            "$cred = new-object management.automation.pscredential $UserName,$secure_string_pwd;\r\n"+
                             "$Timeout =  New-PSSessionOption -IdleTimeout 120000;\r\n"+
                             "$session = New-PSSession -Configuration Microsoft.Exchange -ConnectionUri $URL -Authentication Kerberos -Credential $cred -SessionOption $Timeout;\r\n"+
                             "Import-PSSession $session -WarningAction silentlyContinue ;\r\n"+
@@ -65,23 +64,21 @@ namespace Exchange2016
 		                        "{\r\n"+
                                     "$FQDN = $Mailbox.ServerName\r\n"+
                                     "$MailboxGuid = $Mailbox.ExchangeGuid;\r\n"+
-                                    "$newid = [guid]::NewGuid();\r\n"+
-                                    "$op = $newid.ToString() \r\n"+
+                                    "$UniqueId = [guid]::NewGuid().ToString()\r\n"+
 			                        "$AuditLogFileName = $Result.LastAccessed.ToFileTime().ToString();\r\n"+
-                                    "$a = $Result.LastAccessed.ToString('yyyy-MM-dd HH:mm:ss');         \r\n"+
-                                    "$LastAccessed = $a.ToString();\r\n"+
-                                    "$orgPath = $AuditLogFileName;\r\n"+
+                                    "$LastAccessed = $Result.LastAccessed.ToString('yyyy-MM-dd HH:mm:ss');\r\n"+
+                                    "$FileTimeName = $AuditLogFileName;\r\n"+
                                     "$AuditLogFileName = $AuditLogFileName + \"(_IXDELOR_SEP_)\"+ $MailboxGuid.ToString();\r\n"+
 			                        "$CheckFile = \"$LogPathName\\$AuditLogFileName.txt\"\r\n"+
 			                        "$FileExists = (Test-Path $CheckFile)\r\n"+
                                     "if($FileExists -eq $true)\r\n"+
                                     "{\r\n"+
-                                        "$AuditLogFileName = $orgPath + \"_(_IXDELOR_SEP_)_\" +  $op\r\n"+
+                                        "$AuditLogFileName = $FileTimeName + \"_(_IXDELOR_SEP_)_\" + $UniqueId\r\n"+
                                         "$CheckFile = \"$LogPathName\\$AuditLogFileName.txt\"\r\n"+
                                     "}\r\n"+
                                     "\r\n"+
                                     "$ipT = $Result.ClientIPAddress.ToString();            \r\n"+
-                                    "if (($la = $ipT -as [ipaddress]).AddressFamily.ToString() -eq \"InterNetworkV6\")\r\n"+
+                                    "if (($ipT -as [ipaddress]).AddressFamily.ToString() -eq \"InterNetworkV6\")\r\n"+
                                     "{\r\n"+
                                         "try\r\n"+
                                         "{\r\n"+
