@@ -25,15 +25,15 @@ namespace Exchange2016
                         "{\r\n"+
                             "Add-PSSnapin Microsoft.Exchange.Management.PowerShell.SnapIn;\r\n"+
                             "$secure_string_pwd = convertto-securestring $Password -asplaintext -force;\r\n"+
-                            "$name = [System.Net.Dns]::GetHostByName(($env:computerName));\r\n"+
-                            "$FQDN = $name.HostName;\r\n"+
+                            "$HostEntry = [System.Net.Dns]::GetHostByName($env:computerName);\r\n"+
+                            "$FQDN = $HostEntry.HostName;\r\n"+
                             "$URL = 'http://' + $FQDN + '/Powershell';\r\n"+
                             "$cred = new-object management.automation.pscredential $UserName,$secure_string_pwd;\r\n"+
                             "$Timeout =  New-PSSessionOption -IdleTimeout 120000;\r\n"+
                             "$session = New-PSSession -Configuration Microsoft.Exchange -ConnectionUri $URL -Authentication Kerberos -Credential $cred -SessionOption $Timeout;\r\n"+
                             "Import-PSSession $session -WarningAction silentlyContinue ;\r\n"+
-                            "$ExchServers = $ENV:COMPUTERNAME \r\n"+
-	                        "$AllMailboxes = Get-Mailbox -ResultSize Unlimited  | Where { $_.ServerName -eq \"$ExchServers\" }\r\n"+
+                            "$ExchServer = $ENV:COMPUTERNAME \r\n"+
+	                        "$AllMailboxes = Get-Mailbox -ResultSize Unlimited  | Where { $_.ServerName -eq \"$ExchServer\" }\r\n"+
                             "foreach ($Mailbox in $AllMailboxes) \r\n"+
                             "{  \r\n"+
                                "try\r\n"+
@@ -82,8 +82,8 @@ namespace Exchange2016
                                     "{\r\n"+
                                         "try\r\n"+
                                         "{\r\n"+
-                                            "$hst = [System.Net.Dns]::GetHostEntry($ipT)\r\n"+
-                                            "$Ips = [System.Net.Dns]::GetHostAddresses($hst.HostName.ToString())\r\n"+
+                                            "$ClientHostEntry = [System.Net.Dns]::GetHostEntry($ipT)\r\n"+
+                                            "$Ips = [System.Net.Dns]::GetHostAddresses($ClientHostEntry.HostName.ToString())\r\n"+
                                             "foreach ($IPA in $Ips)\r\n"+
                                             "{\r\n"+
                                                 "if ($IPA.AddressFamily.ToString() -eq \"InterNetwork\")\r\n"+
